@@ -52,9 +52,7 @@ namespace MongoWebOrders.R2Interface
         {
             _collection = new MongoWebOrderCollection(ConfigurationManager.ConnectionStrings[WebOrdersConnectionStringName].ConnectionString, true);
             _order = _collection.GetById(mongoId);
-            // This check goes through the Order getter, so a missing id throws from the getter's
-            // message first.
-            if (Order == null) throw new NullReferenceException("Cannot find any order with mongo-id " + mongoId);
+            if (_order == null) throw new NullReferenceException("Cannot find any order with mongo-id " + mongoId);
         }
 
         public MongoWebOrderR2Interface(string debtorId, string oeShopCode = "", bool createNew = false)
@@ -107,9 +105,7 @@ namespace MongoWebOrders.R2Interface
             // The date is stored as midnight UTC so that the date part survives serialisation
             // unchanged.
             Order.DirectDeliveryDate = DateTime.SpecifyKind(directDeliveryDate.Date, DateTimeKind.Utc); //yes, we need to specify utc at midnight
-            // The connection string name is passed here, not the configured connection string
-            // itself.
-            using (var conn = new SqlConnection(WebCacheConnectionStringName))
+            using (var conn = new SqlConnection(ConfigurationManager.ConnectionStrings[WebCacheConnectionStringName].ConnectionString))
             {
                 conn.Open();
                 // A blank supplier means no direct delivery to a private address, and then the
@@ -241,7 +237,7 @@ namespace MongoWebOrders.R2Interface
             Order.DebtorId = debtorNo;
             if (wasDirectDelivery)
             {
-                using (var conn = new SqlConnection(WebCacheConnectionStringName))
+                using (var conn = new SqlConnection(ConfigurationManager.ConnectionStrings[WebCacheConnectionStringName].ConnectionString))
                 {
                     conn.Open();
 
@@ -303,7 +299,7 @@ namespace MongoWebOrders.R2Interface
             testOpen();
             decimal freightAmount = 0;
             decimal freightSales = 0;
-            using (var conn = new SqlConnection(WebCacheConnectionStringName))
+            using (var conn = new SqlConnection(ConfigurationManager.ConnectionStrings[WebCacheConnectionStringName].ConnectionString))
             {
                 conn.Open();
                 var fi = getFreightInfo(Order.OrderLines.Select(p => p.ItemId), conn);
@@ -393,7 +389,7 @@ namespace MongoWebOrders.R2Interface
         {
             var ls = new List<DocumentLine>();
             Dictionary<string, freightInfo> freightInfos;
-            using (var conn = new SqlConnection(WebCacheConnectionStringName))
+            using (var conn = new SqlConnection(ConfigurationManager.ConnectionStrings[WebCacheConnectionStringName].ConnectionString))
             {
                 conn.Open();
 
@@ -510,7 +506,7 @@ namespace MongoWebOrders.R2Interface
             }
             else
             {
-                using (var conn = new SqlConnection(WebCacheConnectionStringName))
+                using (var conn = new SqlConnection(ConfigurationManager.ConnectionStrings[WebCacheConnectionStringName].ConnectionString))
                 {
                     conn.Open();
 
