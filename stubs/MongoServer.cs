@@ -61,7 +61,8 @@ namespace MongoStandIn
                     {
                         body.ReadInt32();
                         readCString(body);
-                        body.ReadInt64();
+                        body.ReadInt32();
+                        body.ReadInt32();
                         replyWriter.Write(0);
                         replyWriter.Write(0L);
                         replyWriter.Write(0);
@@ -123,7 +124,7 @@ namespace MongoStandIn
                         { "maxBsonObjectSize", 16 * 1024 * 1024 }, { "maxMessageSizeBytes", 48000000 }, { "maxWriteBatchSize", 100000 },
                         { "localTime", System.DateTime.UtcNow }, { "connectionId", ++connectionId }
                     };
-                var ns = command["$db"].AsString + "." + command[0].AsString;
+                var ns = command["$db"].AsString + "." + command[0];
                 if (!collections.TryGetValue(ns, out var documents)) documents = collections[ns] = new List<BsonDocument>();
                 switch (name)
                 {
