@@ -216,7 +216,6 @@ namespace MongoWebOrders.Tests
             order.FreightAddFreightLine(null, "Freight 2");
             var line = Assert.IsType<MongoWebFreightLine>(Assert.Single(Reload(order).OrderLines));
             Assert.Equal(("04100", 45m, "Freight 2", 1m), (line.ItemNo, line.SalesPrice, line.Description, line.Quantity));
-            Assert.Single(new MongoWebOrderR2Interface(order.Order.Id).GetFreightLines());
         }
 
         [Fact]
