@@ -9,7 +9,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using MongoDB.Bson;
-using MongoDB.Bson.IO;
 using MongoDB.Bson.Serialization;
 
 namespace MongoStandIn
