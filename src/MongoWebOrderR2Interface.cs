@@ -167,13 +167,20 @@ namespace MongoWebOrders.R2Interface
         private static IEnumerable<string> splitLineOnWordsLength(string input, int maxLength)
         {
             if (input == null) return new List<string>();
-            // The lambda below captures charCount and changes it. This only works because ToList
-            // enumerates once, in order. Deferred or repeated enumeration would give different
-            // groups.
+            // The lambda below captures charCount and lineNo and changes them. This only works
+            // because ToList enumerates once, in order. Deferred or repeated enumeration would give
+            // different groups.
             int charCount = 0;
+            int lineNo = 0;
             return input
                 .Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
-                .GroupBy(p => (charCount += p.Length + 1) / maxLength)
+                .GroupBy(p =>
+                {
+                    // A word that would make the line longer than maxLength starts the next line.
+                    if (charCount > 0 && charCount + p.Length > maxLength) { lineNo++; charCount = 0; }
+                    charCount += p.Length + 1;
+                    return lineNo;
+                })
                 .Select(p => string.Join(" ", p))
                 .ToList();
         }

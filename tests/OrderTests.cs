@@ -120,13 +120,13 @@ namespace MongoWebOrders.Tests
         }
 
         [Fact]
-        public void UpdateTexts_StoresTexts_AndSplitsRemarksIntoLinesOfAboutFifty()
+        public void UpdateTexts_StoresTexts_AndSplitsRemarksIntoLinesOfAtMostFifty()
         {
             var order = NewOrder("TEXT1");
             order.UpdateTexts("ref", string.Join(" ", Enumerable.Repeat("abcdefghi", 12)), "Ann", null);
             var stored = Reload(order);
             Assert.Equal(("ref", "Ann", ""), (stored.Reference, stored.OrderedBy, stored.DeliveryMessage));
-            Assert.Equal(new[] { 4, 5, 3 }, stored.Remarks.Select(p => p.Split(' ').Length));
+            Assert.Equal(new[] { 5, 5, 2 }, stored.Remarks.Select(p => p.Split(' ').Length));
 
             order.UpdateDeliveryMessage("at the door");
             Assert.Equal("at the door", Reload(order).DeliveryMessage);
