@@ -310,18 +310,21 @@ namespace MongoWebOrders.R2Interface
             {
                 conn.Open();
                 var fi = getFreightInfo(Order.OrderLines.Select(p => p.ItemId), conn);
-                // The debtor info can be null when the debtor is not found in the cache, and the
-                // lines below would then throw.
+                // The debtor info is null when the debtor is not found in the cache; the order
+                // then keeps its own carrier and delivery settings.
                 var di = getDebtorInfo(Order.DebtorId, conn);
 
                 // A carrier locked on the order keeps its carrier against the debtor default.
                 // Delivery settings are always overwritten from the debtor.
-                if (!Order.CarrierLocked)
+                if (!Order.CarrierLocked && di != null)
                 {
                     Order.Carrier = di.Carrier;
                 }
-                Order.DeliveryLocked = di.DeliveryLocked;
-                Order.DeliveryCode = di.DeliveryCode;
+                if (di != null)
+                {
+                    Order.DeliveryLocked = di.DeliveryLocked;
+                    Order.DeliveryCode = di.DeliveryCode;
+                }
                 var statGroupsToCount = new[] { 1, 2, 3, 4, 8 };
                 foreach (var line in Order.OrderLines)
                 {
@@ -346,7 +349,7 @@ namespace MongoWebOrders.R2Interface
                 }
                 // Freight is charged to the customer only for delivery code UFRANKO. Otherwise the
                 // cost price is kept and the sales price stays zero.
-                freightSales = freightAmount > 0 && di.DeliveryCode == "UFRANKO" ? freightAmount : 0;
+                freightSales = freightAmount > 0 && Order.DeliveryCode == "UFRANKO" ? freightAmount : 0;
             }
 
             Order.FreightSalesprice = freightSales;
