@@ -520,9 +520,8 @@ namespace MongoWebOrders.R2Interface
                 {
                     conn.Open();
 
-                    // This returns null when the item is missing from the cache, and the clone
-                    // call below would then fail on m.StatGroup.
-                    m = getItemInfo(itemId, conn);
+                    // An item missing from the cache gets statistics group 0 too.
+                    m = getItemInfo(itemId, conn) ?? itemInfo.Default(itemNo);
                 }
             }
 
