@@ -738,7 +738,7 @@ WHERE d.DebtorNo = @debtorNo";
         {
             testOpen();
             Order.AgreedDeliveryDateAccuracy = deliveryDateDesiredAccuracy;
-            Order.AgreedDeliveryDate = deliveryDateDesired == null ? null : (DateTime?)DateTime.SpecifyKind(deliveryDateDesired.Value.Date, DateTimeKind.Utc); // yes, we need to specify utc at midnight
+            Order.AgreedDeliveryDate = deliveryDateDesired == null ? null : DateTime.SpecifyKind(deliveryDateDesired.Value.Date, DateTimeKind.Utc); // yes, we need to specify utc at midnight
             Order.AgreedNote = agreedNote;
             Order.Trail.Add(new Trail("R2INTERFACE", $"CloseOrder deliveryDateDesiredAccuracy:{deliveryDateDesiredAccuracy}, deliveryDateDesired:{deliveryDateDesired}"));
             // This flag makes the order read-only through IsOpenForChange.
