@@ -503,16 +503,16 @@ namespace MongoWebOrders.R2Interface
             };
             line.SetQuantity((float)qty);
 
-            itemInfo m;
+            itemInfo info;
             // Group items and non-item lines get statistics group 0 and no cache lookup. The
             // statistics group decides which line subclass the line is cloned into.
             if (isGroupItem(itemId))
             {
-                m = itemInfo.Default(itemNo);
+                info = itemInfo.Default(itemNo);
             }
             else if (typeId != (int)SalesLineTypes.Item)
             {
-                m = itemInfo.Default(itemNo);
+                info = itemInfo.Default(itemNo);
             }
             else
             {
@@ -521,11 +521,11 @@ namespace MongoWebOrders.R2Interface
                     conn.Open();
 
                     // An item missing from the cache gets statistics group 0 too.
-                    m = getItemInfo(itemId, conn) ?? itemInfo.Default(itemNo);
+                    info = getItemInfo(itemId, conn) ?? itemInfo.Default(itemNo);
                 }
             }
 
-            var correctTypeLine = MongoWebOrder.CloneOrderLineToProperType(line, m.StatGroup);
+            var correctTypeLine = MongoWebOrder.CloneOrderLineToProperType(line, info.StatGroup);
 
             Order.OrderLines.Add(correctTypeLine);
             Order.Trail.Add(new Trail("R2INTERFACE", $"InsertSaleDocLine type:{correctTypeLine.GetType()} typeId:{typeId} itemNo:{itemNo}, qty:{qty}, salesPrice:{salesPrice}, costPrice:{costPrice}"));
@@ -681,11 +681,11 @@ WHERE d.DebtorNo = @debtorNo";
         public void UpdateLine(Guid lineId, decimal salesPrice, DateTime deliveryDate, string description)
         {
             var line = Order.OrderLines.Single(x => x.LineId == lineId);
-            var deliveryDate2 = DateTime.SpecifyKind(deliveryDate.Date, DateTimeKind.Utc); //yes, we need to specify utc at midnight
+            var deliveryDateUtc = DateTime.SpecifyKind(deliveryDate.Date, DateTimeKind.Utc); //yes, we need to specify utc at midnight
             // Nothing is saved or logged when no field changes.
-            if (line.SalesPrice == salesPrice && line.ScheduledDeliveryDate == deliveryDate2 && line.Description == description) return;
+            if (line.SalesPrice == salesPrice && line.ScheduledDeliveryDate == deliveryDateUtc && line.Description == description) return;
             line.SalesPrice = salesPrice;
-            line.ScheduledDeliveryDate = deliveryDate2;
+            line.ScheduledDeliveryDate = deliveryDateUtc;
             line.Description = description;
             Order.Trail.Add(new Trail("R2INTERFACE", $"UpdateLine lineId:{lineId}, salesPrice:{salesPrice}, deliveryDate:{deliveryDate}, description:{description}"));
             saveOrder();
