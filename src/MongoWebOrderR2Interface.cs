@@ -314,14 +314,14 @@ namespace MongoWebOrders.R2Interface
                 // then keeps its own carrier and delivery settings.
                 var di = getDebtorInfo(Order.DebtorId, conn);
 
-                // A carrier locked on the order keeps its carrier against the debtor default.
-                // Delivery settings are always overwritten from the debtor.
-                if (!Order.CarrierLocked && di != null)
-                {
-                    Order.Carrier = di.Carrier;
-                }
                 if (di != null)
                 {
+                    // A carrier locked on the order keeps its carrier against the debtor default.
+                    // Delivery settings are always overwritten from the debtor.
+                    if (!Order.CarrierLocked)
+                    {
+                        Order.Carrier = di.Carrier;
+                    }
                     Order.DeliveryLocked = di.DeliveryLocked;
                     Order.DeliveryCode = di.DeliveryCode;
                 }
